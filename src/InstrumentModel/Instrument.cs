@@ -1,4 +1,4 @@
-using dBadge2_Download_Utility.SnapProtocolModel.Snap;
+using static dBadge2_Download_Utility.SnapProtocolModel.Snap;
 using System;
 using System.IO;
 using System.IO.Ports;
