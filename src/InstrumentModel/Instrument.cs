@@ -1419,7 +1419,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
             this.status.deviceType = deviceType;
             this.status.is_vairant = is_variant;
             this.status.firmwareVersion = firmwareVersion;
-            this.status.serialNumber = serialNumber.ToString();
+            this.status.serialNumber = serialNumber.ToString(InstrumentStatus.SERIAL_NUMBER_FORMAT);
             this.status.numberOfResults = numberOfResults;
 
             return this.status;
