@@ -553,8 +553,8 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									true, SRGeneral_Strings.DuplicateFileCheckboxText, false);
 								// Cancel asks the worker to stop; the loop sees it before the next
 								// result, and this file is skipped. Yes overwrites. Any other
-								// answer, such as No, skips this file. Once skipDuplicates is set
-								// it stays set for the rest of the run.
+								// answer, such as No, skips this file. The answer holds for later
+								// duplicates only when the checkbox is ticked.
 								switch (result2.DialogResult)
 								{
 									case DialogResult.Cancel:
@@ -566,6 +566,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 										break;
 
 									case DialogResult.Yes:
+										skipDuplicates = false;
 										break;
 
 									default:
@@ -1440,17 +1441,17 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									{
 										// Update existing profile
 										minProfile.AddToTotal(profile);
+									}
 
-										// A minute row is closed after 60 samples, or at the last
-										// record. The last row may therefore cover fewer than 60
-										// seconds.
-										if ((minProfile.sample_count >= PROFILES_PER_MINUTE) || 
-											(profileIndex + 1 == cumulativeRecord.profileRecordCount))
-										{
-											minProfile.Recalculate();
-											minProfileList.Add(minProfile);
-											minProfile = null;
-										}
+									// A minute row is closed after 60 samples, or at the last
+									// record, even one that starts a new row. The last row may
+									// therefore cover fewer than 60 seconds.
+									if ((minProfile.sample_count >= PROFILES_PER_MINUTE) || 
+										(profileIndex + 1 == cumulativeRecord.profileRecordCount))
+									{
+										minProfile.Recalculate();
+										minProfileList.Add(minProfile);
+										minProfile = null;
 									}
 
 									#region Formulae
