@@ -177,6 +177,10 @@ namespace dBadge2_Download_Utility
         public void DownloadCompleted(DownloadWorker.DownloadCompletion completion)
         {
             progressBar.NumberMode = ProgressBarModel.ProgressBar.ENumberMode.ENM_PERCENTAGE;
+            if (!completion.cancelled)
+            {
+                progressBar.Value = 100;
+            }
             statusLabel.Text = completion.cancelled
                 ? string.Format("The download was cancelled: {0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults)
                 : string.Format("{0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults);
