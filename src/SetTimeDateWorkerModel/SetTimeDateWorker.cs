@@ -53,9 +53,14 @@ namespace dBadge2_Download_Utility.SetTimeDateWorkerModel
 
             if (instrument.Open())
             {
-                // Error is set only when the port opened; a failed Open also leaves error false.
+                // Error is set when the instrument did not accept the time, or below when the
+                // port did not open.
                 completionStatus.error = (instrument.SetTimeDate() == true) ? false : true;
                 instrument.Close();
+            }
+            else
+            {
+                completionStatus.error = true;
             }
 
             this.ReportProgress(100);
