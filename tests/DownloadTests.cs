@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using dBadge2_Download_Utility.IniFileModel;
 using dBadge2_Download_Utility.MessageBoxModel;
@@ -44,9 +43,7 @@ namespace dBadge2_Download_Utility.Tests
         /// </summary>
         private static MainForm Download()
         {
-            MainForm form = StandIn.OpenMainForm();
-            Task find = form.FindInstrumentAsync();
-            StandIn.Pump(() => find.IsCompleted);
+            MainForm form = StandIn.OpenMainFormAndFind();
             form.downloadButton.PerformClick();
             StandIn.Pump(() => form.findButton.Enabled);
             return form;

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace dBadge2_Download_Utility.Tests
@@ -10,10 +9,8 @@ namespace dBadge2_Download_Utility.Tests
         public void FindKeepsTheInstrumentThatAnswers()
         {
             using (new StandIn("--serial", "4321", "--is-variant", "1", Path.Combine(StandIn.StubsFolder, "sample_result.bin")))
-            using (MainForm form = StandIn.OpenMainForm())
+            using (MainForm form = StandIn.OpenMainFormAndFind())
             {
-                Task find = form.FindInstrumentAsync();
-                StandIn.Pump(() => find.IsCompleted);
 
                 Assert.Equal("0004321", form.instrument.Status.serialNumber);
                 Assert.Equal(1, form.instrument.Status.numberOfResults);
@@ -26,10 +23,8 @@ namespace dBadge2_Download_Utility.Tests
         [Fact]
         public void FindWithoutInstrumentSaysNoneWasFound()
         {
-            using (MainForm form = StandIn.OpenMainForm())
+            using (MainForm form = StandIn.OpenMainFormAndFind())
             {
-                Task find = form.FindInstrumentAsync();
-                StandIn.Pump(() => find.IsCompleted);
 
                 Assert.Null(form.instrument);
                 Assert.StartsWith("No instrument was found", form.statusLabel.Text);

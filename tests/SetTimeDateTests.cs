@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace dBadge2_Download_Utility.Tests
@@ -9,9 +8,7 @@ namespace dBadge2_Download_Utility.Tests
     {
         private static MainForm FindThenSetTimeDate(StandIn standIn, bool stopStandInAfterFind)
         {
-            MainForm form = StandIn.OpenMainForm();
-            Task find = form.FindInstrumentAsync();
-            StandIn.Pump(() => find.IsCompleted);
+            MainForm form = StandIn.OpenMainFormAndFind();
             if (stopStandInAfterFind)
             {
                 standIn.Dispose();

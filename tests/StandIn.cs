@@ -59,6 +59,17 @@ namespace dBadge2_Download_Utility.Tests
         }
 
         /// <summary>
+        /// Opens the main window and presses Find instrument, as a user does first.
+        /// </summary>
+        public static MainForm OpenMainFormAndFind()
+        {
+            MainForm form = OpenMainForm();
+            Task find = form.FindInstrumentAsync();
+            Pump(() => find.IsCompleted);
+            return form;
+        }
+
+        /// <summary>
         /// Runs the window's messages until done, as the program's message loop would.
         /// </summary>
         public static void Pump(Func<bool> done, int seconds = 60)
