@@ -35,8 +35,8 @@ namespace dBadge2_Download_Utility
         internal readonly ProgressBarModel.ProgressBar progressBar = new ProgressBarModel.ProgressBar { Location = new Point(12, 212), Size = new Size(485, 36) };
 
         internal Instrument instrument;
-        internal readonly DownloadWorker downloadWorker = new DownloadWorker();
-        internal readonly SetTimeDateWorker setTimeDateWorker = new SetTimeDateWorker();
+        private readonly DownloadWorker downloadWorker = new DownloadWorker();
+        private readonly SetTimeDateWorker setTimeDateWorker = new SetTimeDateWorker();
 
         public MainForm()
         {
@@ -138,12 +138,6 @@ namespace dBadge2_Download_Utility
 
         public void DownloadProgressChanged(int percentage, DownloadWorker.DownloadStatus status)
         {
-            if (status == null)
-            {
-                progressBar.Value = percentage;
-                return;
-            }
-
             DownloadWorker.DownloadStatus.E_STATUS_TYPE type = status.StatusType;
 
             if ((type & DownloadWorker.DownloadStatus.E_STATUS_TYPE.E_ST_TEXT) != 0)
@@ -177,13 +171,15 @@ namespace dBadge2_Download_Utility
         public void DownloadCompleted(DownloadWorker.DownloadCompletion completion)
         {
             progressBar.NumberMode = ProgressBarModel.ProgressBar.ENumberMode.ENM_PERCENTAGE;
-            if (!completion.cancelled)
+            if (completion.cancelled)
+            {
+                statusLabel.Text = string.Format("The download was cancelled: {0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults);
+            }
+            else
             {
                 progressBar.Value = 100;
+                statusLabel.Text = string.Format("{0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults);
             }
-            statusLabel.Text = completion.cancelled
-                ? string.Format("The download was cancelled: {0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults)
-                : string.Format("{0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults);
             EnableButtons(true, true);
         }
 
