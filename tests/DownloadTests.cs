@@ -99,35 +99,40 @@ namespace dBadge2_Download_Utility.Tests
         }
 
         [Fact]
-        public void DuplicateAnswersActForEachFile()
+        public void DuplicateAnswersActForEachFileUntilTickedForTheRest()
         {
             WriteSettings("");
             string workbook = Path.Combine(folder, NAME + ".xlsx");
             File.WriteAllText(workbook, "an earlier download");
 
-            Queue<string> answers = new Queue<string>(new[] { "No", "Yes", "Yes" });
+            // No skips the first; a ticked Yes overwrites this one and the remaining two without a prompt.
+            // A prompt past these answers is cancelled.
+            Queue<string> answers = new Queue<string>(new[] { "No", "Yes ticked" });
+            int prompts = 0;
             using (Timer answerer = new Timer { Interval = 100 })
-            using (new StandIn(resultFile, resultFile, resultFile))
+            using (new StandIn(resultFile, resultFile, resultFile, resultFile))
             {
                 answerer.Tick += (sender, e) =>
                 {
                     Form box = Application.OpenForms.OfType<MessageBoxExtra>().FirstOrDefault();
-                    Button button = box?.Controls.OfType<Button>().FirstOrDefault(b => answers.Count > 0 && b.Text == answers.Peek());
-                    if (button != null)
+                    if (box == null)
                     {
-                        answers.Dequeue();
-                        button.PerformClick();
+                        return;
                     }
+                    prompts++;
+                    string answer = answers.Count > 0 ? answers.Dequeue() : "Cancel";
+                    box.Controls.OfType<CheckBox>().Single().Checked = answer.EndsWith(" ticked");
+                    box.Controls.OfType<Button>().Single(b => answer.StartsWith(b.Text)).PerformClick();
                 };
                 answerer.Start();
 
                 using (MainForm form = Download())
                 {
-                    Assert.Equal("2 of 3 results were downloaded.", form.statusLabel.Text);
+                    Assert.Equal("3 of 4 results were downloaded.", form.statusLabel.Text);
                 }
             }
 
-            Assert.Empty(answers);
+            Assert.Equal(2, prompts);
             Assert.NotEqual("an earlier download", File.ReadAllText(workbook));
         }
 

@@ -57,7 +57,7 @@ namespace dBadge2_Download_Utility.MessageBoxModel
         public DialogResultExtra ShowExtra(IWin32Window owner)
         {
             DialogResult result = this.ShowDialog(owner);
-            return new DialogResultExtra { DialogResult = result, CheckBoxOptionChecked = checkBox.Visible && checkBox.Checked };
+            return new DialogResultExtra { DialogResult = result, CheckBoxOptionChecked = checkBox.Checked };
         }
 
         private static DialogResult[] ResultsFor(MessageBoxButtons buttons)
