@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -45,12 +44,16 @@ namespace dBadge2_Download_Utility.MessageBoxModel
                 Button button = new Button { Text = result.ToString(), DialogResult = result, Location = new Point(x, this.ClientSize.Height - 35), Size = new Size(80, 25) };
                 this.Controls.Add(button);
                 x += 87;
-            }
 
-            this.AcceptButton = (IButtonControl)this.Controls[this.Controls.Count - results.Length];
-            if (Array.IndexOf(results, DialogResult.Cancel) >= 0 || results.Length == 1)
-            {
-                this.CancelButton = (IButtonControl)this.Controls[this.Controls.Count - 1];
+                // The first button answers Enter; Cancel, or a lone button, answers Escape.
+                if (this.AcceptButton == null)
+                {
+                    this.AcceptButton = button;
+                }
+                if (result == DialogResult.Cancel || results.Length == 1)
+                {
+                    this.CancelButton = button;
+                }
             }
         }
 
