@@ -10,7 +10,9 @@ Commands, each framed <CMD(DATA)>: 003 serial number, 004 model, 005 IS variant,
 version, 012 number of results, 013(n) byte length of result n, 008(date,time) sets its clock,
 014(0) then 014(1) deletes its results; any other gets ERR. After 013(n), a SNAP NAK packet
 starts the transfer of result n in 512-byte data packets, and each ACK packet brings the next.
-Each result file holds one result's bytes as the device sends them.
+Each result file holds one result's bytes as the device sends them. --lose-packet N loses the
+Nth data packet on the line; --unplug-on CMD goes off the line, as an unplugged instrument does,
+when command CMD comes.
 """
 import argparse
 import os
@@ -37,6 +39,7 @@ class StandIn:
         self.results = [open(path, "rb").read() for path in args.results]
         self.packets = []
         self.clock = None
+        self.packets_sent = 0
 
     def answer(self, command, data):
         values = {"003": self.args.serial, "004": self.args.model, "005": self.args.is_variant,
@@ -75,7 +78,9 @@ class StandIn:
                         if ack == ACK_RESPONSE:
                             self.packets.pop(0)
                         if self.packets:
-                            os.write(master, DATA_HEADER + self.packets[0])
+                            self.packets_sent += 1
+                            if self.packets_sent != self.args.lose_packet:
+                                os.write(master, DATA_HEADER + self.packets[0])
                 elif buffer[:1] == b"<":
                     end = buffer.find(b">")
                     if end < 0:
@@ -83,6 +88,9 @@ class StandIn:
                     message = buffer[1:end].decode("ascii", "replace")
                     buffer = buffer[end + 1:]
                     match = re.fullmatch(r"(\w+)\((.*)\)", message)
+                    if match and match.group(1) == self.args.unplug_on:
+                        os.close(master)
+                        signal.pause()
                     if match:
                         reply = self.answer(match.group(1), match.group(2))
                         os.write(master, ("<%s(%s)>" % (match.group(1), reply)).encode("ascii"))
@@ -98,6 +106,8 @@ def main():
     parser.add_argument("--model", default="dBadge2")
     parser.add_argument("--is-variant", default="0", choices=["0", "1"])
     parser.add_argument("--firmware", default="1.00")
+    parser.add_argument("--lose-packet", type=int, default=0)
+    parser.add_argument("--unplug-on")
     args = parser.parse_args()
 
     master, slave = pty.openpty()
