@@ -26,6 +26,12 @@ namespace dBadge2_Download_Utility.Tests
                 Assert.Equal("Please wait...", label.Text);
                 bar.NumberMode = ProgressBar.ENumberMode.ENM_NONE;
                 Assert.Equal("", label.Text);
+
+                // The percentage is of the range, as the bar shows it.
+                bar.NumberMode = ProgressBar.ENumberMode.ENM_PERCENTAGE;
+                bar.Maximum = 200;
+                bar.Value = 50;
+                Assert.Equal("25%", label.Text);
             }
         }
     }

@@ -65,6 +65,8 @@ namespace dBadge2_Download_Utility.ProgressBarModel
 
         e.Graphics.FillRectangle(barColor, rectLeft);
         e.Graphics.FillRectangle(backColor, rectRight);
+        barColor.Dispose();
+        backColor.Dispose();
 
         // The caption is set only while painting, so it changes only on a repaint.
         switch (numberMode)
@@ -74,7 +76,7 @@ namespace dBadge2_Download_Utility.ProgressBarModel
                 break;
 
             case ENumberMode.ENM_PERCENTAGE:
-                    label.Text = value.ToString() + "%";
+                    label.Text = ((int)perc).ToString() + "%";
                 break;
 
             case ENumberMode.ENM_NUMBER:
