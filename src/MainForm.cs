@@ -175,6 +175,10 @@ namespace dBadge2_Download_Utility
             {
                 statusLabel.Text = string.Format("The download was cancelled: {0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults);
             }
+            else if (completion.error)
+            {
+                statusLabel.Text = string.Format("The download failed: {0} of {1} results were downloaded.", completion.numberDownloaded, completion.numberOfResults);
+            }
             else
             {
                 progressBar.Value = 100;

@@ -32,10 +32,13 @@ namespace dBadge2_Download_Utility.Tests
             File.Delete(resultFile);
         }
 
+        /// <summary>
+        /// Writes the settings, the keys of more first, so that they win over the folders.
+        /// </summary>
         private void WriteSettings(string more)
         {
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, IniFile.FILE_NAME),
-                "[options]\ndownloadPath=" + folder + "\nbinaryPath=" + folder + "\n" + more);
+                "[options]\n" + more + "downloadPath=" + folder + "\nbinaryPath=" + folder + "\n");
         }
 
         /// <summary>
@@ -134,6 +137,18 @@ namespace dBadge2_Download_Utility.Tests
 
             Assert.Equal(2, prompts);
             Assert.NotEqual("an earlier download", File.ReadAllText(workbook));
+        }
+
+        [Fact]
+        public void DownloadThatThrowsIsAFailureAndClosesThePort()
+        {
+            WriteSettings("binaryPath=" + Path.Combine(folder, "missing") + "\n");
+            using (new StandIn(resultFile))
+            using (MainForm form = Download())
+            {
+                Assert.Equal("The download failed: 0 of 1 results were downloaded.", form.statusLabel.Text);
+                Assert.False(StandIn.PortOf(form.instrument).IsOpen);
+            }
         }
 
         [Fact]

@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using dBadge2_Download_Utility.InstrumentModel;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -81,6 +84,14 @@ namespace dBadge2_Download_Utility.Tests
                 Thread.Sleep(10);
             }
             Assert.True(done());
+        }
+
+        /// <summary>
+        /// The instrument's own serial port, to see whether a job left it open.
+        /// </summary>
+        public static SerialPort PortOf(Instrument instrument)
+        {
+            return (SerialPort)typeof(Instrument).GetField("port", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instrument);
         }
 
         private static string FindStubsFolder()

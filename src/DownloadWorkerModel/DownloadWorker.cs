@@ -203,6 +203,8 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 			// stops early.
 			completionStatus.numberOfResults = instrument.Status.numberOfResults; // Get results count
 
+			try
+			{
             if (instrument.Open())
 			{
 				// These two flags are passed by ref to ConvertToFiles, so the user's
@@ -432,10 +434,14 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 				}
 			}
 
-			// Close runs whether or not Open succeeded.
-			if (instrument != null)
+			}
+			finally
 			{
-				instrument.Close();
+				// Close runs whether or not Open succeeded, and when the work throws.
+				if (instrument != null)
+				{
+					instrument.Close();
+				}
 			}
 		}
 
@@ -449,7 +455,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 		protected override void OnRunWorkerCompleted(RunWorkerCompletedEventArgs e)
 		{
-			// Reports the stored completion status. e.Cancelled and e.Error are not read.
+			// Reports the stored completion status. An exception that ended the work counts as
+			// an error; e.Cancelled is not read.
+			completionStatus.error |= (e.Error != null);
 			MainForm.Instance.DownloadCompleted(completionStatus);
 
 		}
