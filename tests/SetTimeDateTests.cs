@@ -41,5 +41,16 @@ namespace dBadge2_Download_Utility.Tests
                 Assert.Equal("The instrument's time and date could not be set.", form.statusLabel.Text);
             }
         }
+
+        [Fact]
+        public void SetTimeDateWithTheInstrumentUnpluggedIsAnErrorAndClosesThePort()
+        {
+            using (StandIn standIn = new StandIn("--unplug-on", "008"))
+            using (MainForm form = FindThenSetTimeDate(standIn, false))
+            {
+                Assert.Equal("The instrument's time and date could not be set.", form.statusLabel.Text);
+                Assert.False(StandIn.PortOf(form.instrument).IsOpen);
+            }
+        }
     }
 }

@@ -53,10 +53,16 @@ namespace dBadge2_Download_Utility.SetTimeDateWorkerModel
 
             if (instrument.Open())
             {
-                // Error is set when the instrument did not accept the time, or below when the
-                // port did not open.
-                completionStatus.error = (instrument.SetTimeDate() == true) ? false : true;
-                instrument.Close();
+                // Error is set when the instrument did not accept the time, below when the port
+                // did not open, and at completion when the work threw.
+                try
+                {
+                    completionStatus.error = (instrument.SetTimeDate() == true) ? false : true;
+                }
+                finally
+                {
+                    instrument.Close();
+                }
             }
             else
             {
@@ -78,6 +84,7 @@ namespace dBadge2_Download_Utility.SetTimeDateWorkerModel
 
         protected override void OnRunWorkerCompleted(RunWorkerCompletedEventArgs e)
         {
+            this.completionStatus.error |= (e.Error != null);
             MainForm.Instance.SetTimeDateCompleted(this.completionStatus);
         }
         #endregion BackgroundWorker Overrides
