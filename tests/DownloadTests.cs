@@ -140,6 +140,22 @@ namespace dBadge2_Download_Utility.Tests
         }
 
         [Fact]
+        public void LostLastPacketFailsTheDownloadAndWritesNothing()
+        {
+            WriteSettings("");
+            // The last packet lies in a long audio event recording, which reads short without an error.
+            File.WriteAllBytes(resultFile, ResultBuilder.Build(START, 61, note, ResultBuilder.Wav(new byte[2048])));
+            string lastPacket = ((new FileInfo(resultFile).Length + 511) / 512).ToString();
+            using (new StandIn(resultFile, "--lose-packet", lastPacket))
+            using (MainForm form = Download())
+            {
+                Assert.Equal("The download failed: 0 of 1 results were downloaded.", form.statusLabel.Text);
+            }
+
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+
+        [Fact]
         public void DownloadThatThrowsIsAFailureAndClosesThePort()
         {
             WriteSettings("binaryPath=" + Path.Combine(folder, "missing") + "\n");

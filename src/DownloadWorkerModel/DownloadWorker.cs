@@ -237,6 +237,8 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 					// Guid for every file
 					string binFilename = Path.Combine(binaryPath, Guid.NewGuid().ToString() + ".bin");
+					// Set once the whole result was received and written.
+					bool downloadComplete = false;
 
 					// FileMode.Create truncates any file of the same name.
 					using (FileStream fs = new FileStream(binFilename, FileMode.Create))
@@ -291,6 +293,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 										}
 										catch (Exception)
 										{
+											// A failed write ends this result's download short
+											// of its length.
+											break;
 										}
 										bytesRemaining -= 512;
 									}
@@ -300,13 +305,19 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 										bytesRemaining = 0;
 									}
 								}
+								else
+								{
+									// A read timeout ends this result's download short of its
+									// length.
+									break;
+								}
 
-								// The index advances even when no packet was read, so the loop
-								// always ends after packetCount attempts.
+								// The index advances past each packet written, so the loop ends
+								// after packetCount packets.
 								packetIndex++;
 
-								// The ACK is sent after every attempt and releases the next
-								// packet.
+								// The ACK is sent after every packet written and releases the
+								// next packet.
 								instrument.SendSnapAckPacket(); // Send ACK to move on
 
 								// Progress is the share of bytes written. For 1300 bytes, after
@@ -328,6 +339,11 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 							// Stop timing
 							stopWatch.Stop();
 
+							// A download that stopped short of its length is an error, and the
+							// result is not converted.
+							downloadComplete = (bytesRemaining == 0);
+							completionStatus.error |= !downloadComplete;
+
 							// The streams are closed here, before conversion, because
 							// ConvertToFiles reopens the same file for reading while this using
 							// block is still open.
@@ -339,8 +355,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 						#region Converting bin to worksheet(s) and wav(s)
 
 						// Custom spreadsheet
-						EConvertToFilesResult convertResult = ConvertToFiles(instrument.Status, binFilename, result,
-							ref promptOnDuplicate, ref skipDuplicates, out string xlsxFilePath);
+						string xlsxFilePath = null;
+						EConvertToFilesResult convertResult = !downloadComplete ? EConvertToFilesResult.CTFR_FAIL : ConvertToFiles(instrument.Status, binFilename, result,
+							ref promptOnDuplicate, ref skipDuplicates, out xlsxFilePath);
 
 						// Result template missing?
 						if (convertResult == EConvertToFilesResult.CTFR_NO_TEMPLATE)
@@ -352,8 +369,8 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 						if (saveBinary)
 						{
-							// A null path means the cumulative record was never read. The binary
-							// then keeps its GUID name.
+							// A null path means the download stopped short or the cumulative
+							// record was never read. The binary then keeps its GUID name.
 							if (xlsxFilePath != null)
 							{
 								try
