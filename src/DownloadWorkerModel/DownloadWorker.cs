@@ -1450,10 +1450,12 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									// seconds and lands on sheet row n + 2.
 									DateTime sampleTime = cumulativeRecord.startTime.AddSeconds(profileIndex);
 									// An invalid record stops the whole conversion. The partly
-									// built workbook is not saved.
+									// built workbook is not saved, and its empty file is removed.
 									Instrument.ProfileRecord profile = new Instrument.ProfileRecord(br, sampleTime, cumulativeRecord.rangeOffset);
 									if (!profile.valid)
 									{
+										wfs.Close();
+										File.Delete(xlsxFilePath);
 										return EConvertToFilesResult.CTFR_FAIL;
 									}
 
@@ -1618,6 +1620,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									Instrument.EventRecord record = new Instrument.EventRecord(br);
 									if (!record.valid)
 									{
+										// As for a profile record, the empty file is removed.
+										wfs.Close();
+										File.Delete(xlsxFilePath);
 										return EConvertToFilesResult.CTFR_FAIL;
 									}
 
