@@ -442,7 +442,7 @@ namespace dBadge2_Download_Utility.ResultTemplateModel
 			if (value_style == null) value_style = template.Workbook.Styles.CreateNamedStyle(VALUE_STYLE_NAME);	// value style
 			value_style.Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
 			value_style.Style.Font.Bold = false;
-			value_style.Style.Numberformat.Format = "0000000";
+			value_style.Style.Numberformat.Format = "General";
 
 			if (one_decimal_style == null) one_decimal_style = template.Workbook.Styles.CreateNamedStyle(ONE_DECIMAL_STYLE_NAME);		// one decimal
 			one_decimal_style.Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
