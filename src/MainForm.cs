@@ -91,7 +91,7 @@ namespace dBadge2_Download_Utility
                 statusLabel.Text = string.Format(
                     "Instrument found on {0}\nSerial number: {1}\nModel: {2}\nFirmware version: {3}\nIS variant: {4}\nNumber of results: {5}",
                     status.portName, status.serialNumber, status.deviceType, status.firmwareVersion,
-                    status.is_vairant == Instrument.E_IS_VARIANT.E_IS_IS ? "Yes" : "No", status.numberOfResults);
+                    status.isVariant == Instrument.E_IS_VARIANT.E_IS_IS ? "Yes" : "No", status.numberOfResults);
             }
 
             EnableButtons(true, instrument != null);

@@ -662,7 +662,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 
 								result.UpdateCell(SRSpreadsheet_Strings.ISVariant, row, 2, ResultTemplate.ECellStyle.ECS_LABEL);
-								result.UpdateCell(instrumentStatus.is_vairant == Instrument.E_IS_VARIANT.E_IS_IS ? SRGeneral_Strings.Yes : SRGeneral_Strings.No, row, 3, ResultTemplate.ECellStyle.ECS_VALUE);
+								result.UpdateCell(instrumentStatus.isVariant == Instrument.E_IS_VARIANT.E_IS_IS ? SRGeneral_Strings.Yes : SRGeneral_Strings.No, row, 3, ResultTemplate.ECellStyle.ECS_VALUE);
 
 								row++;
 

@@ -17,7 +17,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
             public bool found;
             public string portName = string.Empty;
             public string serialNumber = string.Format("{0:" + SERIAL_NUMBER_FORMAT + "}", 0);
-            public E_IS_VARIANT is_vairant;
+            public E_IS_VARIANT isVariant;
             public int numberOfResults = 0;
             public uint bytesInNextResult = 0;
             public string firmwareVersion = string.Empty;
@@ -1417,7 +1417,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
             this.status.found = true;
             this.status.portName = this.portName;
             this.status.deviceType = deviceType;
-            this.status.is_vairant = is_variant;
+            this.status.isVariant = is_variant;
             this.status.firmwareVersion = firmwareVersion;
             this.status.serialNumber = serialNumber.ToString(InstrumentStatus.SERIAL_NUMBER_FORMAT);
             this.status.numberOfResults = numberOfResults;
