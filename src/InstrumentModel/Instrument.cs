@@ -1247,7 +1247,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
 
             string message = string.Empty;
 
-            bool previousCharWasPMSC = false;
+            bool messageStarted = false;
 
             DateTime timeout = DateTime.Now.AddMilliseconds(timeoutMs);
             // This polls in a tight loop without sleeping until the deadline passes. It returns
@@ -1268,19 +1268,19 @@ namespace dBadge2_Download_Utility.InstrumentModel
                 if (c != PROTOCOL_EOF) {
                     switch (c) {
                         case PROTOCOL_MESSAGE_START_CHAR: {
-                            if (previousCharWasPMSC) {
+                            if (messageStarted) {
                                 return null;
                             }
 
                             // A second '<' before the message closes aborts the read. Bytes before
                             // the first '<' are discarded, and a '>' seen before it is ignored.
                             message += ((char)c).ToString();
-                            previousCharWasPMSC = true;
+                            messageStarted = true;
                         }
                         break;
 
                         case PROTOCOL_MESSAGE_END_CHAR: {
-                            if (!previousCharWasPMSC) {
+                            if (!messageStarted) {
                                 // Inside a switch, continue moves to the next pass of the while
                                 // loop, dropping this stray '>' without waiting for more.
                                 continue;
@@ -1291,7 +1291,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
                         }
 
                         default: {
-                            if (previousCharWasPMSC) {
+                            if (messageStarted) {
                                 message += ((char)c).ToString();
                             }
 
