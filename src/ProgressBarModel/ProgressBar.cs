@@ -45,8 +45,8 @@ namespace dBadge2_Download_Utility.ProgressBarModel
                    SystemColors.ControlDarkDark, 1, ButtonBorderStyle.Solid);
 
 
-        SolidBrush barColor = new SolidBrush(barColour);
-        SolidBrush backColor = new SolidBrush(Control.DefaultBackColor);
+        SolidBrush barBrush = new SolidBrush(barColour);
+        SolidBrush backBrush = new SolidBrush(Control.DefaultBackColor);
         // Second inset leaves a 2-pixel gap between the border and the fill.
         rect.Inflate(-2, -2);
 
@@ -63,10 +63,10 @@ namespace dBadge2_Download_Utility.ProgressBarModel
         rectRight.Width -= w;
         rectRight.X += w;
 
-        e.Graphics.FillRectangle(barColor, rectLeft);
-        e.Graphics.FillRectangle(backColor, rectRight);
-        barColor.Dispose();
-        backColor.Dispose();
+        e.Graphics.FillRectangle(barBrush, rectLeft);
+        e.Graphics.FillRectangle(backBrush, rectRight);
+        barBrush.Dispose();
+        backBrush.Dispose();
 
         // The caption is set only while painting, so it changes only on a repaint.
         switch (numberMode)
