@@ -488,7 +488,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 		private EConvertToFilesResult ConvertToFiles(Instrument.InstrumentStatus instrumentStatus, String tempFilePath, int resultIndex, 
 			ref bool promptOnDuplicate, ref bool skipDuplicates, out String xlsxFilePath)
 		{
-			string wavSongFilePath;
+			string wavNoteFilePath;
 			string wavFilePath;
 			int lastPercent = -1;	// last percent completion reported
 
@@ -507,9 +507,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 			// The template path is read once per result, so a settings change takes effect for the
 			// next result.
-			string String_Path = IniFile.ReadString("options", "templatePath", MainForm.DefaultTemplatePath);
+			string templatePath = IniFile.ReadString("options", "templatePath", MainForm.DefaultTemplatePath);
 
-			if (!File.Exists(String_Path))
+			if (!File.Exists(templatePath))
 			{
 				// No message is shown here. The caller treats this result as fatal for the whole
 				// run.
@@ -519,13 +519,13 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 			//-----------------------------------------
 			// Create result
 			//
-			ResultTemplate result = new ResultTemplate(String_Path);
+			ResultTemplate result = new ResultTemplate(templatePath);
 
 			// A bad template is reported per result. Unlike a missing template, it does not stop
 			// the loop.
 			if (!result.IsValid)
 			{
-				MainForm.Instance.ShowMessageBoxExtra(string.Format(SRGeneral.BadTemplateText, Path.GetFileName(String_Path)),
+				MainForm.Instance.ShowMessageBoxExtra(string.Format(SRGeneral.BadTemplateText, Path.GetFileName(templatePath)),
 					SRGeneral_Strings.BadTemplateCaption, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return EConvertToFilesResult.CTFR_BAD_TEMPLATE;
 			}
@@ -573,14 +573,14 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 							if (promptOnDuplicate)
 							{
 								String message = SRGeneral_Strings.DuplicateFileText(Path.GetFileName(xlsxFilePath));
-								DialogResultExtra result2 = MainForm.Instance.ShowMessageBoxExtra(message, 
+								DialogResultExtra duplicateAnswer = MainForm.Instance.ShowMessageBoxExtra(message, 
 									SRGeneral_Strings.DuplicateFileCaption, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning,
 									true, SRGeneral_Strings.DuplicateFileCheckboxText, false);
 								// Cancel asks the worker to stop; the loop sees it before the next
 								// result, and this file is skipped. Yes overwrites. Any other
 								// answer, such as No, skips this file. The answer holds for later
 								// duplicates only when the checkbox is ticked.
-								switch (result2.DialogResult)
+								switch (duplicateAnswer.DialogResult)
 								{
 									case DialogResult.Cancel:
 										this.CancelAsync();
@@ -599,7 +599,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 										break;
 								}
 								// Skip duplicates of remaining
-								if (result2.CheckBoxOptionChecked == true)
+								if (duplicateAnswer.CheckBoxOptionChecked == true)
 								{
 									// When the checkbox is ticked, later duplicates get the same
 									// answer without a prompt: skip if skipDuplicates is set,
@@ -1486,16 +1486,16 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									//------------------------
 									// Output profile
 									//
-									string cellPotPosMotionSeriesID = "J" + row.ToString();
+									string cellMotionSensorID = "J" + row.ToString();
 									// Series column for charts: K shows 35 where column J equals
 									// 1, otherwise 0. On row 5 this is =IF(J5=1,35,0).
-									string motionSeriesFunction = string.Format("=IF({0}={1},{2},{3})", cellPotPosMotionSeriesID, "1", 35, 0);
+									string motionSeriesFunction = string.Format("=IF({0}={1},{2},{3})", cellMotionSensorID, "1", 35, 0);
 
-									string cellPausedSeriesID = "L" + row.ToString();
+									string cellPausedID = "L" + row.ToString();
 									// K's pause twin: M shows 140 where column L holds the Paused
 									// text, otherwise 0. Column L is filled only after the events
 									// are read.
-									string pausedSeriesFunction = string.Format("=IF({0}=\"{1}\",{2},{3})", cellPausedSeriesID, SRSpreadsheet_Strings.Paused, 140, 0);
+									string pausedSeriesFunction = string.Format("=IF({0}=\"{1}\",{2},{3})", cellPausedID, SRSpreadsheet_Strings.Paused, 140, 0);
 
 									#endregion
 
@@ -1569,11 +1569,11 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									//------------------------
 									// Output profile
 									//
-									string cellPotPosMotionSeriesID = "J" + row.ToString();
-									string motionSeriesFunction = string.Format("=IF({0}={1},{2},{3})", cellPotPosMotionSeriesID, "1", 35, 0);
+									string cellMotionSensorID = "J" + row.ToString();
+									string motionSeriesFunction = string.Format("=IF({0}={1},{2},{3})", cellMotionSensorID, "1", 35, 0);
 
-									string cellPausedSeriesID = "L" + row.ToString();
-									string pausedSeriesFunction = string.Format("=IF({0}=\"{1}\",{2},{3})", cellPausedSeriesID, SRSpreadsheet_Strings.Paused, 140, 0);
+									string cellPausedID = "L" + row.ToString();
+									string pausedSeriesFunction = string.Format("=IF({0}=\"{1}\",{2},{3})", cellPausedID, SRSpreadsheet_Strings.Paused, 140, 0);
 
 									#endregion
 
@@ -1686,7 +1686,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 								row = 1;
 								// Last minute row: whole minutes elapsed + 1. A run of 3599 s
 								// gives 59 + 1 = 60.
-								int min_row = (int)(cumulativeRecord.endTime - cumulativeRecord.startTime).TotalSeconds / 60 + 2 - 1;
+								int lastMinuteRow = (int)(cumulativeRecord.endTime - cumulativeRecord.startTime).TotalSeconds / 60 + 2 - 1;
 
 								// Check for pause events...
 								if (pauseList.Count > 0)
@@ -1703,7 +1703,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 										{
 											// Stops marking past the last minute row, so a pause
 											// running to the end adds no rows beyond the data.
-											if (row > min_row)
+											if (row > lastMinuteRow)
 												break;
 											result.UpdateCell(SRSpreadsheet_Strings.Paused, row, 12, ResultTemplate.ECellStyle.ECS_VALUE);
 											row++;
@@ -1797,9 +1797,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 										instrumentStatus.serialNumber);
 
 									// WAV audio note file
-									wavSongFilePath = Path.Combine(IniFile.ReadString("options", "downloadPath", MainForm.CatchAllDownloadPath), filename);
+									wavNoteFilePath = Path.Combine(IniFile.ReadString("options", "downloadPath", MainForm.CatchAllDownloadPath), filename);
 
-									using (FileStream nfs = new FileStream(wavSongFilePath, FileMode.Create))
+									using (FileStream nfs = new FileStream(wavNoteFilePath, FileMode.Create))
 									{
 										using (BinaryWriter wbr = new BinaryWriter(nfs))
 										{
@@ -1807,7 +1807,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 											// that many data bytes unchanged. The length tells how
 											// far to read, so the next recording starts right
 											// after.
-											byte[] data = br.ReadBytes(4); // REFF header
+											byte[] data = br.ReadBytes(4); // RIFF header
 											wbr.Write(data);
 
 											UInt32 wavLength = br.ReadUInt32();
@@ -1820,7 +1820,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 									// Report file saved
 									state = new DownloadStatus();
-									state.WavFilename = wavSongFilePath;
+									state.WavFilename = wavNoteFilePath;
 									this.ReportProgress(100, state);
 								}
 
@@ -1840,7 +1840,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									{
 										using (BinaryWriter wbr = new BinaryWriter(efs))
 										{
-											byte[] data = br.ReadBytes(4); // REFF header
+											byte[] data = br.ReadBytes(4); // RIFF header
 											wbr.Write(data);
 
 											UInt32 wavLength = br.ReadUInt32();
