@@ -270,7 +270,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
                         byte[] fixedPointBytes = brIn.ReadBytes(8);
                         this.totalDose = FixedPointToDouble(fixedPointBytes);
 
-                        for (int i = 0; i < Instrument.CumulativeRecord.HistogramRecord.BIN_COUNT; i++) {
+                        for (int i = 0; i < BIN_COUNT; i++) {
                             fixedPointBytes = brIn.ReadBytes(5);
                             this.bins[i] = FixedPointToDouble(fixedPointBytes);
                         }
@@ -1611,9 +1611,9 @@ namespace dBadge2_Download_Utility.InstrumentModel
 
         public SnapPacket ReadNextSnapPacket()
         {
-            // 84 is treated as the first byte of a data packet. It has already been consumed, so
-            // only PacketSize - 1 further bytes are read, and the 84 is placed back at index 0.
-            int readResult = this.WaitForByte(84);
+            // SYNC is treated as the first byte of a data packet. It has already been consumed, so
+            // only PacketSize - 1 further bytes are read, and the SYNC is placed back at index 0.
+            int readResult = this.WaitForByte(SYNC);
             if (readResult == PROTOCOL_EOF) {
                 return null;
             }
