@@ -257,10 +257,10 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 							UInt32 bytesRemaining = binaryLength;
 
 							// Round up to nearest 512
-							UInt32 packetCount = binaryLength / 512;
+							UInt32 packetCount = binaryLength / Snap.DATA_DATA_SIZE;
 							// Rounds up so a partial final packet is still read. For example, 1300
 							// bytes gives 1300 / 512 = 2 with remainder 276, so 3 packets.
-							if (binaryLength % 512 > 0) packetCount++;
+							if (binaryLength % Snap.DATA_DATA_SIZE > 0) packetCount++;
 
 							// A NAK starts the transfer. An ACK follows every packet in the loop.
 							instrument.SendSnapNakPacket(); // Send NAK to trigger response
@@ -285,7 +285,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									// Full packets are written whole. Only the last packet is cut
 									// to the remaining length, so no padding reaches the file. For
 									// 1300 bytes the packets write 512, 512 and 276 bytes.
-									if (bytesRemaining > 512)
+									if (bytesRemaining > Snap.DATA_DATA_SIZE)
 									{
 										try
 										{
@@ -297,7 +297,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 											// of its length.
 											break;
 										}
-										bytesRemaining -= 512;
+										bytesRemaining -= Snap.DATA_DATA_SIZE;
 									}
 									else
 									{
@@ -555,10 +555,10 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 						// serial number padded to 7 digits. Serial 1234 gives "... -
 						// 0001234.xlsx". Two runs that start in the same second on the same unit
 						// map to the same name.
-						String filename = string.Format("{0:0000}-{1:00}-{2:00}-{3:00}-{4:00}-{5:00} - {6:0000000}{7}", 
+						String filename = string.Format(ResultTemplate.XLSX_FILENAME_FORMAT, 
 							cumulativeRecord.startTime.Year, cumulativeRecord.startTime.Month, cumulativeRecord.startTime.Day,
 							cumulativeRecord.startTime.Hour, cumulativeRecord.startTime.Minute, cumulativeRecord.startTime.Second,
-							instrumentStatus.serialNumber, ".xlsx");
+							instrumentStatus.serialNumber, ResultTemplate.XLSX_EXT);
 
 						// XLSX file
 						xlsxFilePath = Path.Combine(IniFile.ReadString("options", "downloadPath", MainForm.CatchAllDownloadPath), filename);
@@ -1364,7 +1364,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 									// One row per octave band. Nine bands are indexed in each
 									// octave array.
-									for (int i = 0; i < 9; i++)
+									for (int i = 0; i < Instrument.CumulativeRecord.OctaveRecord.OCTAVE_COUNT; i++)
 									{
 										result.UpdateCell(Instrument.CumulativeRecord.OctaveRecord.OCTAVE_BANDS[i], row, 2, ResultTemplate.ECellStyle.ECS_HEADING);
 										result.UpdateCell(cumulativeRecord.lzeqOctave.octaves[i], row, 3, ResultTemplate.ECellStyle.ECS_ONE_DECIMAL);
@@ -1396,7 +1396,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 									row++;
 
-									for (int i = 0; i < 9; i++)
+									for (int i = 0; i < Instrument.CumulativeRecord.OctaveRecord.OCTAVE_COUNT; i++)
 									{
 										result.UpdateCell(Instrument.CumulativeRecord.OctaveRecord.OCTAVE_BANDS[i], row, 2, ResultTemplate.ECellStyle.ECS_HEADING);
 										result.UpdateCell(cumulativeRecord.laeqOctave.octaves[i], row, 3, ResultTemplate.ECellStyle.ECS_ONE_DECIMAL);
@@ -1489,13 +1489,13 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									string cellMotionSensorID = "J" + row.ToString();
 									// Series column for charts: K shows 35 where column J equals
 									// 1, otherwise 0. On row 5 this is =IF(J5=1,35,0).
-									string motionSeriesFunction = string.Format("=IF({0}={1},{2},{3})", cellMotionSensorID, "1", 35, 0);
+									string motionSeriesFunction = string.Format(ResultTemplate.MOTION_EQUATION, cellMotionSensorID, "1", ResultTemplate.MOTION_MAX_VALUE, ResultTemplate.MOTION_MIN_VALUE);
 
 									string cellPausedID = "L" + row.ToString();
 									// K's pause twin: M shows 140 where column L holds the Paused
 									// text, otherwise 0. Column L is filled only after the events
 									// are read.
-									string pausedSeriesFunction = string.Format("=IF({0}=\"{1}\",{2},{3})", cellPausedID, SRSpreadsheet_Strings.Paused, 140, 0);
+									string pausedSeriesFunction = string.Format(ResultTemplate.PAUSE_EQUATION, cellPausedID, SRSpreadsheet_Strings.Paused, ResultTemplate.PAUSE_MAX_VALUE, ResultTemplate.PAUSE_MIN_VALUE);
 
 									#endregion
 
@@ -1570,10 +1570,10 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									// Output profile
 									//
 									string cellMotionSensorID = "J" + row.ToString();
-									string motionSeriesFunction = string.Format("=IF({0}={1},{2},{3})", cellMotionSensorID, "1", 35, 0);
+									string motionSeriesFunction = string.Format(ResultTemplate.MOTION_EQUATION, cellMotionSensorID, "1", ResultTemplate.MOTION_MAX_VALUE, ResultTemplate.MOTION_MIN_VALUE);
 
 									string cellPausedID = "L" + row.ToString();
-									string pausedSeriesFunction = string.Format("=IF({0}=\"{1}\",{2},{3})", cellPausedID, SRSpreadsheet_Strings.Paused, 140, 0);
+									string pausedSeriesFunction = string.Format(ResultTemplate.PAUSE_EQUATION, cellPausedID, SRSpreadsheet_Strings.Paused, ResultTemplate.PAUSE_MAX_VALUE, ResultTemplate.PAUSE_MIN_VALUE);
 
 									#endregion
 
@@ -1740,7 +1740,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 								//--------------------------
 								// Iterate over bins...
 								//
-								for (int bin = 0; bin < 20; bin++)
+								for (int bin = 0; bin < Instrument.CumulativeRecord.HistogramRecord.BIN_COUNT; bin++)
 								{
 									// Bins cover 70 to 89 dB in 1 dB steps. Anything at 90 or
 									// above is counted in the separate row below.
@@ -1791,7 +1791,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 								// Output wav audio note
 								if (cumulativeRecord.audioNoteRecorded == true)
 								{
-									filename = string.Format("{0:0000}-{1:00}-{2:00}-{3:00}-{4:00}-{5:00} - {6:0000000} - Audio_Note.wav", 
+									filename = string.Format(ResultTemplate.AUDIO_NOTE_FILENAME_FORMAT, 
 										cumulativeRecord.startTime.Year, cumulativeRecord.startTime.Month, cumulativeRecord.startTime.Day,
 										cumulativeRecord.startTime.Hour, cumulativeRecord.startTime.Minute, cumulativeRecord.startTime.Second,
 										instrumentStatus.serialNumber);
@@ -1828,7 +1828,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 								// Output any wav audio event recordings
 								for (int wavAudioIndex = 0; wavAudioIndex < cumulativeRecord.audioWavCount; wavAudioIndex++)
 								{
-									filename = string.Format("{0:0000}-{1:00}-{2:00}-{3:00}-{4:00}-{5:00} - {6:0000000} - Audio_Event-{7:00}.wav",
+									filename = string.Format(ResultTemplate.AUDIO_EVENT_FILENAME_FORMAT,
 										cumulativeRecord.startTime.Year, cumulativeRecord.startTime.Month, cumulativeRecord.startTime.Day,
 										cumulativeRecord.startTime.Hour, cumulativeRecord.startTime.Minute, cumulativeRecord.startTime.Second,
 										instrumentStatus.serialNumber, wavIndex[wavAudioIndex] + 1);
@@ -1867,7 +1867,7 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 							{
 								// Removed by sheet name, after all writing is done and before
 								// saving.
-								result.RemoveWorksheet("Histogram");
+								result.RemoveWorksheet(ResultTemplate.HISTOGRAM_TAB_NAME);
 							}
 							//
 							//-----------------------------------------
