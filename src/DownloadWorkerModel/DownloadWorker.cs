@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -152,8 +151,6 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 		// Stores details of download completion
 		private DownloadCompletion completionStatus = new DownloadCompletion();
 
-		private Snap snap = new Snap();
-
 		public DownloadWorker()
 			: base()
 		{
@@ -193,8 +190,6 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 				return;
 			}
 
-			int limitPeakOption = IniFile.ReadInt("options", "profilePeakLimitOption", 0);
-			int limitOtherOption = IniFile.ReadInt("options", "profileOtherLimitOption", 0);
 			bool deleteResults = IniFile.ReadBool("options", "deleteAfterDownload", false);
 			String binaryPath = IniFile.ReadString("options", "binaryPath", MainForm.CatchAllDownloadPath);
 			bool saveBinary = IniFile.ReadBool("options", "binarySave", false);
@@ -269,10 +264,6 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 							UInt32 packetIndex = 0;
 							Snap.SnapPacket packet = null;
 
-							// Monitor download times
-							Stopwatch stopWatch = new Stopwatch();
-							stopWatch.Start();
-
 							// Receive all packets
 							while (packetIndex < packetCount)
 							{
@@ -335,10 +326,6 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 								}
 								lastPercent = percent;
 							}
-							//================================================
-							// Stop timing
-							stopWatch.Stop();
-
 							// A download that stopped short of its length is an error, and the
 							// result is not converted.
 							downloadComplete = (bytesRemaining == 0);
@@ -1745,9 +1732,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 									// Bins cover 70 to 89 dB in 1 dB steps. Anything at 90 or
 									// above is counted in the separate row below.
 									result.UpdateCell((double)(70 + bin), row, 2, ResultTemplate.ECellStyle.ECS_HEADING_NO_DECIMAL);
-									result.UpdateCell((double)cumulativeRecord.q3LavgHistogram.bins[bin], row, 3, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
+									result.UpdateCell(cumulativeRecord.q3LavgHistogram.bins[bin], row, 3, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
 
-									result.UpdateCell((double)cumulativeRecord.q5LavgHistogram.bins[bin], row, 4, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
+									result.UpdateCell(cumulativeRecord.q5LavgHistogram.bins[bin], row, 4, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
 
 									row++;
 								}
@@ -1757,9 +1744,9 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 								//
 								result.UpdateCell(SRSpreadsheet_Strings.NinetyAndOver, row, 2, ResultTemplate.ECellStyle.ECS_HEADING_CENTRE);
 
-								result.UpdateCell((double)cumulativeRecord.q3LavgHistogram.ninetyAndOver, row, 3, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
+								result.UpdateCell(cumulativeRecord.q3LavgHistogram.ninetyAndOver, row, 3, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
 
-								result.UpdateCell((double)cumulativeRecord.q5LavgHistogram.ninetyAndOver, row, 4, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
+								result.UpdateCell(cumulativeRecord.q5LavgHistogram.ninetyAndOver, row, 4, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
 								row++;
 
 
@@ -1771,16 +1758,16 @@ namespace dBadge2_Download_Utility.DownloadWorkerModel
 
 								result.UpdateCell(SRSpreadsheet_Strings.TotalDose, row, 2, ResultTemplate.ECellStyle.ECS_HEADING_CENTRE);
 
-								result.UpdateCell((double)cumulativeRecord.q3LavgHistogram.totalDose, row, 3, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
+								result.UpdateCell(cumulativeRecord.q3LavgHistogram.totalDose, row, 3, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
 
-								result.UpdateCell((double)cumulativeRecord.q5LavgHistogram.totalDose, row, 4, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
+								result.UpdateCell(cumulativeRecord.q5LavgHistogram.totalDose, row, 4, ResultTemplate.ECellStyle.ECS_NO_DECIMAL);
 
 								row++;
 								#endregion // Worksheet Histogram
 
 								#region Generate audio wav file
 
-								dBadge2_Download_Utility.CommandLineModel.CommandLine.ParameterExists("engineeringMode");
+								CommandLine.ParameterExists("engineeringMode");
 
 								// Output record
 								state = new DownloadStatus();
