@@ -415,8 +415,6 @@ namespace dBadge2_Download_Utility.InstrumentModel
                         // with its '0' and '1' characters replaced with '-'. This 
                         // prevents an unset time from being displayed as a real date.
                         if (time == DateTime.MinValue) {
-                            // For an unset time, '0' and '1' are replaced with '-'. This stops
-                            // DateTime.MinValue from showing as a real date.
                             return time.ToString().Replace('0', '-').Replace('1', '-');
                         }
 
@@ -739,7 +737,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
                     // The dose mask is sent as 32 bits, but only bits up to E_DDV_MAX have names.
                     // d2 and d3 get just one byte each, so they can carry only the low eight dose
                     // flags.
-                    d1DisplayedDoseValues = (E_DISPLAYED_DOSE_VALUES)(int)brIn.ReadUInt32();
+                    d1DisplayedDoseValues = (E_DISPLAYED_DOSE_VALUES)brIn.ReadUInt32();
                     
                     d1DisplayedGeneralValues = (E_DISPLAYED_GENERAL_VALUES)brIn.ReadUInt16();
                     d2DisplayedDoseValues = (E_DISPLAYED_DOSE_VALUES)brIn.ReadByte();
@@ -815,8 +813,8 @@ namespace dBadge2_Download_Utility.InstrumentModel
                     octavesEnabled = (flags & 0x1) == 0x1;
                     // One byte carries three flags: bit 0 enables octaves, bit 1 selects A
                     // (otherwise Z), and bit 2 selects fast (otherwise slow).
-                    octaveFreqWeight = (E_OCTAVE_FREQ_WEIGHT)((flags & 0x2) == 0x2 ? E_OCTAVE_FREQ_WEIGHT.E_OFW_A : E_OCTAVE_FREQ_WEIGHT.E_OFW_Z);
-                    octaveTimeWeight = (E_OCTAVE_TIME_WEIGHT)((flags & 0x4) == 0x4 ? E_OCTAVE_TIME_WEIGHT.E_OTW_FAST : E_OCTAVE_TIME_WEIGHT.E_OTW_SLOW);
+                    octaveFreqWeight = (flags & 0x2) == 0x2 ? E_OCTAVE_FREQ_WEIGHT.E_OFW_A : E_OCTAVE_FREQ_WEIGHT.E_OFW_Z;
+                    octaveTimeWeight = (flags & 0x4) == 0x4 ? E_OCTAVE_TIME_WEIGHT.E_OTW_FAST : E_OCTAVE_TIME_WEIGHT.E_OTW_SLOW;
 
                     lzeqOctave = new OctaveRecord(brIn);
                     lzfmaxOctave = new OctaveRecord(brIn);
@@ -927,7 +925,7 @@ namespace dBadge2_Download_Utility.InstrumentModel
                     // The top bit of the first word is the motion flag, not part of the level. It
                     // is masked off so that LCeq uses only the low 15 bits. The other words use
                     // all 16 bits.
-                    this.motionSensor = (EMotionSensor)((rawData & 0x8000) == 0x8000 ? EMotionSensor.EMS_MOVED : EMotionSensor.EMS_NOT_MOVED);
+                    this.motionSensor = (rawData & 0x8000) == 0x8000 ? EMotionSensor.EMS_MOVED : EMotionSensor.EMS_NOT_MOVED;
                     this.lceq = (rawData & 0x7FFF) / FACTOR_320 + offset;
                     this.laeq = brIn.ReadUInt16() / FACTOR_320 + offset;
                     this.lavgQ5 = brIn.ReadUInt16() / FACTOR_320 + offset;

@@ -739,7 +739,7 @@ namespace dBadge2_Download_Utility.ResultTemplateModel
 		public static decimal DateTimeToExcelDateValue(DateTime dateTime)
 		{
 			DateTime baseDate = new DateTime(1900, 1, 1);
-			return (((TimeSpan)(dateTime - baseDate)).Days + 2);
+			return ((dateTime - baseDate).Days + 2);
 		}
 
 		/// <summary>

@@ -57,7 +57,7 @@ namespace dBadge2_Download_Utility.SetTimeDateWorkerModel
                 // did not open, and at completion when the work threw.
                 try
                 {
-                    completionStatus.error = (instrument.SetTimeDate() == true) ? false : true;
+                    completionStatus.error = !instrument.SetTimeDate();
                 }
                 finally
                 {
