@@ -91,7 +91,7 @@ namespace dBadge2_Download_Utility.ResultTemplateModel
 		/// profile sheets use the same layout.
 		/// </summary>
 		public const string LAEQ_1_SEC_RANGE       = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$C$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$C:$C)-1)";
-		public const string LAF_1_SEC_MAX_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$G$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$G:$G)-1)";
+		public const string LAF_MAX_1_SEC_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$G$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$G:$G)-1)";
 		public const string LAS_MAX_1_SEC_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$H$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$H:$H)-1)";
 		public const string LAVG_Q3_1_SEC_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$I$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$I:$I)-1)";
 		public const string LAVG_Q5_1_SEC_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$E$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_SEC_TAB_NAME + @"!$E:$E)-1)";
@@ -106,7 +106,7 @@ namespace dBadge2_Download_Utility.ResultTemplateModel
 		/// </summary>
 		public const string LABELS_1_MIN_RANGE     = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$A$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$A:$A)-1)";
 		public const string LAEQ_1_MIN_RANGE       = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$C$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$C:$C)-1)";
-		public const string LAF_1_MIN_MAX_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$G$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$G:$G)-1)";
+		public const string LAF_MAX_1_MIN_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$G$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$G:$G)-1)";
 		public const string LAS_MAX_1_MIN_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$H$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$H:$H)-1)";
 		public const string LAVG_Q3_1_MIN_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$I$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$I:$I)-1)";
 		public const string LAVG_Q5_1_MIN_RANGE    = @"OFFSET(INDIRECT(""" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$E$2""),0,0,COUNTA(" + PROFILE_TABLE_ONE_MIN_TAB_NAME + @"!$E:$E)-1)";
@@ -539,8 +539,8 @@ namespace dBadge2_Download_Utility.ResultTemplateModel
 			else LAeq_range_1_sec.Formula = LAEQ_1_SEC_RANGE;
 
 			// LAF Max 1 sec
-			if (LAF_MAX_range_1_sec == null) LAF_MAX_range_1_sec = template.Workbook.Names.AddFormula(LAF_MAX_1_SEC_RANGE_NAME, LAF_1_SEC_MAX_RANGE);
-			else LAF_MAX_range_1_sec.Formula = LAF_1_SEC_MAX_RANGE;
+			if (LAF_MAX_range_1_sec == null) LAF_MAX_range_1_sec = template.Workbook.Names.AddFormula(LAF_MAX_1_SEC_RANGE_NAME, LAF_MAX_1_SEC_RANGE);
+			else LAF_MAX_range_1_sec.Formula = LAF_MAX_1_SEC_RANGE;
 
 			// LAS Max 1 sec
 			if (LAS_MAX_range_1_sec == null) LAS_MAX_range_1_sec = template.Workbook.Names.AddFormula(LAS_MAX_1_SEC_RANGE_NAME, LAS_MAX_1_SEC_RANGE);
@@ -583,8 +583,8 @@ namespace dBadge2_Download_Utility.ResultTemplateModel
 			else LAeq_range_1_min.Formula = LAEQ_1_MIN_RANGE;
 
 			// LAF Max 1 min
-			if (LAF_MAX_range_1_min == null) LAF_MAX_range_1_min = template.Workbook.Names.AddFormula(LAF_MAX_1_MIN_RANGE_NAME, LAF_1_MIN_MAX_RANGE);
-			else LAF_MAX_range_1_min.Formula = LAF_1_MIN_MAX_RANGE;
+			if (LAF_MAX_range_1_min == null) LAF_MAX_range_1_min = template.Workbook.Names.AddFormula(LAF_MAX_1_MIN_RANGE_NAME, LAF_MAX_1_MIN_RANGE);
+			else LAF_MAX_range_1_min.Formula = LAF_MAX_1_MIN_RANGE;
 
 			// LAS Max 1 min
 			if (LAS_MAX_range_1_min == null) LAS_MAX_range_1_min = template.Workbook.Names.AddFormula(LAS_MAX_1_MIN_RANGE_NAME, LAS_MAX_1_MIN_RANGE);
