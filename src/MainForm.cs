@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using dBadge2_Download_Utility.DownloadWorkerModel;
 using dBadge2_Download_Utility.InstrumentModel;
 using dBadge2_Download_Utility.MessageBoxModel;
+using dBadge2_Download_Utility.ResourceModel.Strings;
 using dBadge2_Download_Utility.SetTimeDateWorkerModel;
 
 namespace dBadge2_Download_Utility
@@ -91,7 +92,7 @@ namespace dBadge2_Download_Utility
                 statusLabel.Text = string.Format(
                     "Instrument found on {0}\nSerial number: {1}\nModel: {2}\nFirmware version: {3}\nIS variant: {4}\nNumber of results: {5}",
                     status.portName, status.serialNumber, status.deviceType, status.firmwareVersion,
-                    status.isVariant == Instrument.E_IS_VARIANT.E_IS_IS ? "Yes" : "No", status.numberOfResults);
+                    status.isVariant == Instrument.E_IS_VARIANT.E_IS_IS ? SRGeneral_Strings.Yes : SRGeneral_Strings.No, status.numberOfResults);
             }
 
             EnableButtons(true, instrument != null);
